@@ -3,8 +3,9 @@ using System.IO;
 using System.Timers;
 using log4net;
 using Newtonsoft.Json.Linq;
-using PLCCommunication.Core;
 using System.Globalization;
+
+[assembly: log4net.Config.XmlConfigurator(ConfigFile = "log4net.config")]
 
 /// <summary>
 /// Static log4net wrapper exposing three named loggers ("loginfo", "logerror", "logmqtt") and a

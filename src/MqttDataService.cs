@@ -62,7 +62,7 @@ namespace WindowsService1
         }
 
         /// <summary>
-        /// Builds one message with a single taglist entry for a PPM, Temperature or Pressure batch.
+        /// Builds one message with a single taglist entry for a PPM, Axis or Cylinder batch.
         /// It returns null when there is no input, the type is unknown, nothing new remains after
         /// repeat filtering, or any step throws.
         /// </summary>
@@ -101,8 +101,8 @@ namespace WindowsService1
                         // sends. The float items below are always rebuilt.
                         ProcessPPMData(processedValues, addresses, group, collectionItems);
                         break;
-                    case AcquisitionType.Temperature:
-                    case AcquisitionType.Pressure:
+                    case AcquisitionType.Axis:
+                    case AcquisitionType.Cylinder:
                         ProcessFloatData(processedValues, addresses, group, currentTimestamp, collectionItems);
                         break;
                     default:

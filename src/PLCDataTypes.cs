@@ -1,5 +1,4 @@
 using PLCCommunication;
-using PLCCommunication.Common;
 using PLCCommunication.PLCType.Omron;
 using System;
 using System.Collections.Concurrent;

@@ -337,10 +337,10 @@ namespace WindowsService1
                         // 实体轴坐标测量上传
                         case AcquisitionType.Axis:
                         case AcquisitionType.Cylinder:
-                            // Runs once for each of Axis and Cylinder present, and _periodicTimer
-                            // keeps only the last timer created. Every timer reads Axis, Cylinder
-                            // and LRobot.
-                            StartPeriodicTask();
+                            // The one timer reads Axis, Cylinder and LRobot, so it is started
+                            // once, whether one or both of Axis and Cylinder are present.
+                            if (_periodicTimer == null)
+                                StartPeriodicTask();
                             break;
                         default:
                             break;
@@ -394,10 +394,12 @@ namespace WindowsService1
 
         private void SubscribeTopic(string topicToSubscribe)
         {
-            // Each call adds another handler, so the four subscriptions register four handlers on
-            // the same event.
+            // Each call adds a handler to the same event; each handler logs only its own topic,
+            // so a message is written once.
             mqttClient.OnMessageReceived += (string timestamp, string topic, string message) =>
             {
+                if (topic == topicToSubscribe)
+                    Logger.WriteMqtt($"{timestamp} 收到主题 [{topic}] 消息: {message}");
             };
             mqttClient.SubscribeMessage(topicToSubscribe, MqttClientWrapper.MessageFormat.Json, true);
         }

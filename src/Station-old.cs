@@ -5,9 +5,6 @@ namespace WindowsService1
     using System.Collections.Generic;
     using System.ServiceProcess;
     using System.Threading.Tasks;
-    using PLCCommunication.Core.IMessage;
-    using PLCCommunication.Communication;
-    using PLCCommunication.MC;
     using PLCCommunication.MQTT;
     using System.Text;
     using Newtonsoft.Json;
