@@ -50,8 +50,6 @@ namespace PLCCommunication.MQTT
 
     public class SubscribeTopic
     {
-        public string Topic { get; set; }
-
         public event Action<object, MqttApplicationMessage> OnMqttMessageReceived;
 
         internal void Raise(MqttApplicationMessage message) => OnMqttMessageReceived?.Invoke(this, message);
@@ -150,7 +148,7 @@ namespace PLCCommunication.MQTT
             {
                 if (ack.Length <= 2 + i || ack[2 + i] == 0x80)
                     return JYResult.CreateFailedResult($"订阅被拒绝: {topics[i]}");
-                _topics.GetOrAdd(topics[i], t => new SubscribeTopic { Topic = t });
+                _topics.GetOrAdd(topics[i], _ => new SubscribeTopic());
             }
             return result;
         }
