@@ -18,7 +18,7 @@ namespace WindowsService1
                 if (Value == null || other.Value == null) return false;
 
                 // 类型匹配检查
-                switch (DataType.ToLower())
+                switch (DataType?.ToLower())
                 {
                     case "float":
                         if (Value is float && other.Value is float)
@@ -50,7 +50,8 @@ namespace WindowsService1
 
         public override int GetHashCode()
         {
-            return Value?.GetHashCode() ?? 0;
+            // 浮点数按误差比较，不参与哈希
+            return Value is float ? 0 : Value?.GetHashCode() ?? 0;
         }
     }
 }

@@ -87,8 +87,8 @@ namespace WindowsService1
                 var addresses = _plcAddresses[type];
                 var group = _collectionGroups[type];
                 var collectionItems = new Dictionary<string, OperationData>();
-                // One clock reading serves as device_time here and as End_Time for the float
-                // items.
+                // One clock reading serves as device_time here and as Start_Time and End_Time for
+                // the float items.
                 var currentTimestamp = DateTime.Now;
                 var endTimeString = currentTimestamp.ToString("yyyy-MM-dd HH:mm:ss.fff");
 
@@ -295,7 +295,7 @@ namespace WindowsService1
                     collectionItems[addressInfo] = new OperationData
                     {
                         Item_Value = mainValue,
-                        Start_Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"),
+                        Start_Time = endTime.ToString("yyyy-MM-dd HH:mm:ss.fff"),
                         End_Time = endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")
                     };
                 }

@@ -78,6 +78,7 @@ namespace WindowsService1
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private PLCWrapper _plcWrapper;
         private Timer _periodicTimer; // 用于周期性任务
+        private readonly SemaphoreSlim _periodicLock = new SemaphoreSlim(1, 1); // 周期性任务与 PLC 首次连接互斥
 
         private Dictionary<AcquisitionType, CollectionGroupConfig> _collectionGroups;
         private Dictionary<AcquisitionType, Dictionary<string, string>> _plcAddresses; // [Type][DateName] == Address
@@ -354,6 +355,7 @@ namespace WindowsService1
 
         private async void InitializePLC()
         {
+            await _periodicLock.WaitAsync();
             try
             {
                 bool connected = await _plcWrapper.ConnectAsync();
@@ -370,6 +372,10 @@ namespace WindowsService1
             catch (Exception ex)
             {
                 Logger.WriteError($"初始化 PLC 错误: {ex.Message}");
+            }
+            finally
+            {
+                _periodicLock.Release();
             }
         }
 
@@ -409,14 +415,14 @@ namespace WindowsService1
             try
             {
                 // A null topic fails the pattern test, so nothing is sent. Send errors go to the
-                // console, not to Logger.
+                // error log.
                 if (publishTopic is string topic)
                     await mqttClient.SendMessageAsync(source, topic, type, messageObj);
 
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"发布信息: {ex.Message}");
+                Logger.WriteError($"发布信息: {ex.Message}");
             }
         }
         private async Task SendMqttAsync(string source, string publishTopic, string type, string messageObj)
@@ -428,7 +434,7 @@ namespace WindowsService1
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"发布信息: {ex.Message}");
+                Logger.WriteError($"发布信息: {ex.Message}");
             }
         }
 
@@ -439,11 +445,12 @@ namespace WindowsService1
         private void StartPeriodicTask()
         {
             Logger.WriteInfo("启动定期数据收集任务");
-            // The callback returns to the timer at its first await, so a tick that takes longer
-            // than the 1 s period overlaps the next one. The first tick fires immediately. Each
-            // tick also reads LRobot, which needs an LRobot group in Config.xml.
+            // The callback returns to the timer at its first await, so a tick is skipped while the
+            // previous one, or the first PLC connection in InitializePLC, still runs. The first
+            // tick fires one period after the start. Groups missing from Config.xml are not read.
             _periodicTimer = new Timer(async _ =>
             {
+                if (!_periodicLock.Wait(0)) return;
                 try
                 {
                     Logger.WriteInfo($"定期触发任务: {DateTime.Now}");
@@ -465,7 +472,11 @@ namespace WindowsService1
                 {
                     Logger.WriteError($"周期性任务执行错误: {ex.Message}");
                 }
-            }, null, TimeSpan.Zero, TimeSpan.FromSeconds(1));
+                finally
+                {
+                    _periodicLock.Release();
+                }
+            }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
         #endregion
@@ -525,11 +536,9 @@ namespace WindowsService1
                 try
                 {
                     var requests = new List<PLCDataReadRequest>();
-                    foreach (var type in types)
+                    // A type without a group in Config.xml is not read.
+                    foreach (var type in types.Where(_collectionGroups.ContainsKey))
                     {
-                        // Every type passed in must be a key of _collectionGroups. A missing one
-                        // throws KeyNotFoundException inside this try and is handled like a failed
-                        // read, reconnection included.
                         var config = _collectionGroups[type];
                         requests.Add(new PLCDataReadRequest
                         {
@@ -620,8 +629,8 @@ namespace WindowsService1
             {
                 // StorageName carries the group name, so parsing it recovers the AcquisitionType.
                 AcquisitionType type = (AcquisitionType)Enum.Parse(typeof(AcquisitionType), acquisitionTypeName);
-                // The first entry of this list is the base address for every offset in the Process
-                // methods. A Type whose address lies below it gives a negative offset and is
+                // Offsets in the Process methods count from the group's StartAddress, where the read
+                // begins. A Type whose address lies below it gives a negative offset and is
                 // skipped.
                 var typeConfigs = GetTypeConfigs(type).ToList();
 
@@ -680,13 +689,12 @@ namespace WindowsService1
                 {
                     if (int.TryParse(floatType.Address.Substring(1), out int address))
                     {
-                        // 计算相对于第一个Type地址的偏移量
-                        int firstAddress = int.Parse(typeConfigs[0].Address.Substring(1));
-                        // Offsets count from the first Type's address, not from the group
-                        // StartAddress, at 2 bytes per register. The first character of each
-                        // address is dropped before parsing. For example, with numbers 100 for the
-                        // first Type and 104 for this one, (104 - 100) * 2 = 8, so this Float uses
-                        // rawData[8..11].
+                        // 计算相对于采集组起始地址的偏移量
+                        int firstAddress = int.Parse(_collectionGroups[type].StartAddress.Substring(1));
+                        // Offsets count from the group StartAddress, at 2 bytes per register. The
+                        // first character of each address is dropped before parsing. For example,
+                        // with numbers 100 for the start and 104 for this one, (104 - 100) * 2 = 8,
+                        // so this Float uses rawData[8..11].
                         int relativeOffset = (address - firstAddress) * 2;
 
                         if (relativeOffset >= 0 && relativeOffset + 4 <= rawData.Length)
@@ -717,8 +725,8 @@ namespace WindowsService1
                     // 解析类型的地址
                     if (int.TryParse(type1.Address.Substring(1), out int address))
                     {
-                        // 计算相对于第一个Type的偏移量（每个元素2字节）
-                        int firstAddress = int.Parse(typeConfigs[0].Address.Substring(1));
+                        // 计算相对于采集组起始地址的偏移量（每个元素2字节）
+                        int firstAddress = int.Parse(_collectionGroups[type].StartAddress.Substring(1));
                         int relativeOffset = (address - firstAddress) * 2;
 
                         // 确保不会越界
@@ -836,7 +844,7 @@ namespace WindowsService1
                     string stationName = stationConfig.Name;
 
                     // 1. 读取工位主值（Float）
-                    var mainValue = ReadFloatValue(stationConfig, rawData, typeConfigs[0].Address);
+                    var mainValue = ReadFloatValue(stationConfig, rawData, _collectionGroups[type].StartAddress);
                     // A station whose main value is unreadable, zero or negative is left out of
                     // this round entirely, including change detection.
                     if (mainValue == null || mainValue <= 0)
@@ -850,7 +858,7 @@ namespace WindowsService1
                         stationName,
                         shortTypes,
                         rawData,
-                        typeConfigs[0].Address
+                        _collectionGroups[type].StartAddress
                     );
 
                     // 3. 创建工位数据

@@ -350,7 +350,7 @@ namespace WindowsService1
         {
             // Blocks the calling thread with .Wait(), and the connect outcome is not checked
             // before subscribing.
-            if (!mqttIsConnected)
+            if (!mqttClient.IsConnected)
             {
                 ConnectMqttAsync().Wait();
             }
@@ -476,9 +476,10 @@ namespace WindowsService1
             {
                 try
                 {
-                    // The JYResult is ignored, so a failed result that doesn't throw still returns
-                    // as "success"; the caller rechecks IsConnected.
-                    await mqttClient.ConnectServerAsync();
+                    // A failed result counts as a failed attempt, like an exception.
+                    JYResult result = await mqttClient.ConnectServerAsync();
+                    if (!result.IsSuccess)
+                        throw new InvalidOperationException(result.Message);
                     Logger.WriteMqtt("重新连接成功.");
                     return;
                 }

@@ -60,20 +60,14 @@ namespace WindowsService1
             // 组合Name的哈希
             hash = hash * 23 + (obj.Name?.GetHashCode() ?? 0);
 
-            // 组合MainValue的哈希（特殊处理浮点数）
-            if (obj.MainValue is float floatValue)
-            {
-                // 放大后截断取整再哈希
-                hash = hash * 23 + ((int)(floatValue * 1000000)).GetHashCode();
-            }
-            else
+            // 组合MainValue的哈希（浮点数按误差比较，不参与哈希）
+            if (!(obj.MainValue is float) && !(obj.MainValue is double))
             {
                 // 非浮点数直接组合哈希
                 hash = hash * 23 + (obj.MainValue?.GetHashCode() ?? 0);
             }
 
-            // 组合Timestamp的哈希
-            hash = hash * 23 + obj.Timestamp.GetHashCode();
+            // Timestamp 按 1 毫秒内比较，不参与哈希
 
             return hash;
         }

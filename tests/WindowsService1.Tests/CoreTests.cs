@@ -45,6 +45,16 @@ namespace WindowsService1.Tests
         }
 
         [Fact]
+        public void StationDataComparerKeepsOneOfTwoMatchingReadingsInAHashSet()
+        {
+            var comparer = new StationDataComparer();
+
+            Assert.Single(new HashSet<StationData>(comparer) { Data("A", 1.0f, Time), Data("A", 1.0f, Time.AddTicks(3000)) });
+            Assert.Single(new HashSet<StationData>(comparer) { Data("A", 0.9999995f, Time), Data("A", 1.0f, Time) });
+            Assert.Single(new HashSet<StationData>(comparer) { Data("A", 0.9999995, Time), Data("A", 1.0, Time) });
+        }
+
+        [Fact]
         public void StationDataComparer2LooksAtNameAndTimestampOnly()
         {
             var comparer = new StationDataComparer2();

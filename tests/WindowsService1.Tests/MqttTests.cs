@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -75,6 +76,36 @@ namespace WindowsService1.Tests
             await publisher.SendMessageAsync("test", topic, "Text", "after drop");
 
             Assert.True(Wait.Until(() => subscriber.On(topic).Contains("after drop"), 5));
+        }
+
+        [Fact]
+        public async Task SendTriesAgainUntilABrokerThatWasDownComesUp()
+        {
+            string topic = NewTopic();
+            int port = StandIn.FreePort();
+            var publisher = new MqttClientWrapper("127.0.0.1", port, "test-" + Guid.NewGuid().ToString("N"), null);
+            await publisher.InitializeAndConnectAsync();
+            Task send = publisher.SendMessageAsync("test", topic, "Text", "late");
+
+            using (Process broker = Process.Start("mosquitto", "-p " + port))
+            {
+                try
+                {
+                    Assert.True(Wait.Until(() => StandIn.Listens(port), 5));
+                    var subscriber = new MqttClientWrapper("127.0.0.1", port, "test-" + Guid.NewGuid().ToString("N"), null);
+                    await subscriber.InitializeAndConnectAsync();
+                    string received = null;
+                    subscriber.OnMessageReceived += (time, t, text) => received = text;
+                    subscriber.SubscribeMessage(topic);
+
+                    await send;
+                    Assert.True(Wait.Until(() => received == "late", 5));
+                }
+                finally
+                {
+                    broker.Kill();
+                }
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -83,6 +84,7 @@ namespace WindowsService1.Tests
         [Fact]
         public async Task AxisAndCylinderArePublishedOnTopic1OnceATick()
         {
+            string info = LogText("LogInfo");
             using (new StandIn(PlcPort, Memory()).Start())
             {
                 var (service, subscriber) = await StartAsync();
@@ -99,6 +101,8 @@ namespace WindowsService1.Tests
                     Assert.Equal(new[] { 10500, 20250, 30125 }, new[] { "Cylinder_1", "Cylinder_2", "Cylinder_3" }.Select(n => (int)cylinder[n]["Item_Value"]));
                     // One message of each a second; two timers would send each twice.
                     Assert.InRange(messages.Count(m => m["Axis_X"] != null), 2, 4);
+                    // The first tick waits for the first PLC connection, so no read fails.
+                    Assert.DoesNotContain("尝试重新连接到 PLC", LogText("LogInfo").Substring(info.Length));
                 }
                 finally
                 {
@@ -135,6 +139,7 @@ namespace WindowsService1.Tests
         [Fact]
         public async Task PublishingBeginsOnceAPlcThatWasDownAtStartComesUp()
         {
+            string info = LogText("LogInfo");
             using (var standIn = new StandIn(PlcPort, Memory()))
             {
                 var (service, subscriber) = await StartAsync();
@@ -142,6 +147,8 @@ namespace WindowsService1.Tests
                 {
                     Thread.Sleep(3000);
                     Assert.Empty(subscriber.Messages);
+                    // The tick that tries to reconnect runs on; the ticks after it are skipped.
+                    Assert.Single(Regex.Matches(LogText("LogInfo").Substring(info.Length), "定期触发任务"));
 
                     standIn.Start();
                     Assert.True(Wait.Until(() => subscriber.On(service.Topic1).Any(), 30));
@@ -152,6 +159,36 @@ namespace WindowsService1.Tests
                 {
                     service.StopService();
                 }
+            }
+        }
+
+        [Fact]
+        public async Task GroupsMissingFromConfigXmlAreNotRead()
+        {
+            string config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Config.xml");
+            string full = File.ReadAllText(config);
+            File.WriteAllText(config, Regex.Replace(full, "<CollectionGroup name=\"(Cylinder|LRobot)\".*?</CollectionGroup>", "", RegexOptions.Singleline));
+            string info = LogText("LogInfo");
+            try
+            {
+                using (new StandIn(PlcPort, Memory()).Start())
+                {
+                    var (service, subscriber) = await StartAsync();
+                    try
+                    {
+                        Assert.True(Wait.Until(() => subscriber.On(service.Topic1).Count >= 2, 10));
+                        Assert.All(subscriber.On(service.Topic1), m => Assert.NotNull(Items(m)["Axis_X"]));
+                        Assert.DoesNotContain("尝试重新连接到 PLC", LogText("LogInfo").Substring(info.Length));
+                    }
+                    finally
+                    {
+                        service.StopService();
+                    }
+                }
+            }
+            finally
+            {
+                File.WriteAllText(config, full);
             }
         }
 
@@ -201,6 +238,12 @@ namespace WindowsService1.Tests
 
                 Assert.Empty(subscriber.Messages);
             }
+        }
+
+        private static string LogText(string name)
+        {
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", name, DateTime.Now.ToString("yyyyMMdd"));
+            return Directory.Exists(folder) ? ReadAll(folder) : "";
         }
 
         private static string ReadAll(string folder)

@@ -72,18 +72,20 @@ namespace WindowsService1.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            Assert.True(Wait.Until(() =>
-            {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", Port)) return true;
-                }
-                catch (SocketException)
-                {
-                    return false;
-                }
-            }, 20), "PLC stand-in did not start");
+            Assert.True(Wait.Until(() => Listens(Port), 20), "PLC stand-in did not start");
             return this;
+        }
+
+        public static bool Listens(int port)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port)) return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
         }
 
         public void Stop()
