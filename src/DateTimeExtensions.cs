@@ -18,8 +18,8 @@ namespace WindowsService1
         {
             DateTime now = DateTime.Now;
             DateTime utcNow = now.ToUniversalTime();
-            // Integer division truncates to whole seconds; 10,000,000 ticks make one second.
-            return (long)(utcNow.Ticks - 621355968000000000L) / 10000000; // 621355968000000000 是 1970-01-01 的 Ticks 值
+            // Integer division truncates to whole seconds.
+            return (utcNow.Ticks - 621355968000000000L) / TimeSpan.TicksPerSecond; // 621355968000000000 是 1970-01-01 的 Ticks 值
         }
     }
 }

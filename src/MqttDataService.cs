@@ -190,37 +190,26 @@ namespace WindowsService1
                             End_Time = endTime.ToString("yyyy-MM-dd HH:mm:ss.fff")
                         };
 
-                        bool shouldSend = true;
                         // Only End_Time is compared. A new value that arrives with the same
                         // millisecond timestamp as the last send is dropped as a repeat.
                         if (_lastSentData.TryGetValue(addressInfo.Key, out OperationData lastData))
                         {
                             // 只比较结束时间
-                            string endTime1 = itemData.End_Time.ToString();  // 确保比较的是字符串
-                            string endTime2 = lastData.End_Time.ToString();  // 确保比较的是字符串
-
-                            // 进行时间值的比较
-                            if (string.Equals(endTime2, endTime1, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(lastData.End_Time, itemData.End_Time, StringComparison.OrdinalIgnoreCase))
                             {
-                                shouldSend = false;
                                 Logger.WriteInfo($"跳过重复数据点: {addressInfo.Key}");
-                                // continue skips the rest of the body, so shouldSend never matters
-                                // after it is set to false here.
                                 continue;
                             }
                         }
 
                         // 只有在需要发送时才添加到集合中
-                        if (shouldSend)
-                        {
-                            // If the batch names the same point twice, the later entry overwrites
-                            // the earlier one. Both are checked against the old _lastSentData, not
-                            // against each other.
-                            newCollectionItems[addressInfo.Key] = itemData;
-                            Logger.WriteInfo($"处理数据点: {addressInfo.Key}, 值: {mainValue}, " +
-                                           $"开始时间: {startTimestamp:yyyy-MM-dd HH:mm:ss.fff}, " +
-                                           $"结束时间: {itemData.End_Time}");
-                        }
+                        // If the batch names the same point twice, the later entry overwrites
+                        // the earlier one. Both are checked against the old _lastSentData, not
+                        // against each other.
+                        newCollectionItems[addressInfo.Key] = itemData;
+                        Logger.WriteInfo($"处理数据点: {addressInfo.Key}, 值: {mainValue}, " +
+                                       $"开始时间: {startTimestamp:yyyy-MM-dd HH:mm:ss.fff}, " +
+                                       $"结束时间: {itemData.End_Time}");
                     }
                     else
                     {

@@ -139,8 +139,7 @@ namespace WindowsService1
         public static byte[] ByteReverse(this byte[] Arrbyte)
         {
             // Swaps each pair of bytes: [1,2,3,4] becomes [2,1,4,3].
-            var aa = Arrbyte.Select((x, i) => new { x, i }).GroupBy(x => x.i / 2).SelectMany(x => new byte[] { x.Last().x, x.First().x }).ToArray();
-            return aa;
+            return Arrbyte.Select((x, i) => new { x, i }).GroupBy(x => x.i / 2).SelectMany(x => new byte[] { x.Last().x, x.First().x }).ToArray();
         }
     }
 

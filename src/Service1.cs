@@ -590,8 +590,7 @@ namespace WindowsService1
         private async Task<bool> AttemptReconnection(CancellationToken ct)
         {
             // 尝试最多3次重连
-            int maxRetry = 3;
-            for (int attempt = 1; attempt <= maxRetry; attempt++)
+            for (int attempt = 1; attempt <= MaxReconnectAttempts; attempt++)
             {
                 if (ct.IsCancellationRequested)
                     return false;
@@ -606,7 +605,7 @@ namespace WindowsService1
                 }
 
                 // 如果尚未达到最大重试次数，等待后再尝试
-                if (attempt < maxRetry)
+                if (attempt < MaxReconnectAttempts)
                 {
                     // On cancellation this delay throws OperationCanceledException instead of
                     // returning false.
@@ -615,7 +614,7 @@ namespace WindowsService1
             }
 
             // 如果在所有重试后仍未连接，则记录错误并返回 false
-            Logger.WriteError($"PLC重新连接失败，已尝试 {maxRetry} 次");
+            Logger.WriteError($"PLC重新连接失败，已尝试 {MaxReconnectAttempts} 次");
             return false;
         }
 
@@ -678,7 +677,6 @@ namespace WindowsService1
             var stopwatch = new Stopwatch();
             stopwatch.Restart();
 
-            values = new DataValue[typeConfigs.Count];
             var currentStationData = new List<StationData>();
 
             try
@@ -702,15 +700,14 @@ namespace WindowsService1
                             var bytes = new byte[4];
                             for (int i = 0; i < 4; i++)
                             {
-                                bytes[i] = (byte)(Convert.ToInt32(rawData[relativeOffset + i]) & 0xFF);
+                                bytes[i] = rawData[relativeOffset + i];
                             }
 
-                            var jinyuanValue = ConvertFromBytes(bytes, "Float");
                             int typeIndex = typeConfigs.IndexOf(floatType);
                             values[typeIndex] = new DataValue
                             {
                                 Name = floatType.Name,
-                                Value = jinyuanValue,
+                                Value = ConvertFromBytes(bytes, "Float"),
                                 DataType = floatType.DataType
                             };
                         }
@@ -720,10 +717,10 @@ namespace WindowsService1
                 //坐标数据Short
                 var shortTypes = typeConfigs.Where(t => t.DataType.Equals("Short", StringComparison.OrdinalIgnoreCase)).ToList();
 
-                foreach (var type1 in shortTypes)
+                foreach (var shortType in shortTypes)
                 {
                     // 解析类型的地址
-                    if (int.TryParse(type1.Address.Substring(1), out int address))
+                    if (int.TryParse(shortType.Address.Substring(1), out int address))
                     {
                         // 计算相对于采集组起始地址的偏移量（每个元素2字节）
                         int firstAddress = int.Parse(_collectionGroups[type].StartAddress.Substring(1));
@@ -735,16 +732,15 @@ namespace WindowsService1
                             var bytes = new byte[2]; // 每个元素占用2字节
                             for (int i = 0; i < 2; i++)
                             {
-                                bytes[i] = (byte)(Convert.ToInt32(rawData[relativeOffset + i]) & 0xFF);
+                                bytes[i] = rawData[relativeOffset + i];
                             }
 
-                            var jinyuanValue = ConvertFromBytes(bytes, "Short");
-                            int typeIndex = typeConfigs.IndexOf(type1);
+                            int typeIndex = typeConfigs.IndexOf(shortType);
                             values[typeIndex] = new DataValue
                             {
-                                Name = type1.Name,
-                                Value = jinyuanValue,
-                                DataType = type1.DataType
+                                Name = shortType.Name,
+                                Value = ConvertFromBytes(bytes, "Short"),
+                                DataType = shortType.DataType
                             };
                         }
                     }
@@ -776,13 +772,6 @@ namespace WindowsService1
                     // LRobot data is published on every read. MainValue is null for Types whose
                     // bytes fall outside rawData.
                     hasChanges = true;
-                    _lastFloatStationData = currentStationData
-                        .Select(s => new StationData
-                        {
-                            Name = s.Name,
-                            MainValue = s.MainValue,
-                            Timestamp = s.Timestamp
-                        }).ToList();
                     _lastFloatStationData = currentStationData;
                 }
                 else
@@ -828,9 +817,9 @@ namespace WindowsService1
                                      .ToList();
 
                 Logger.WriteInfo($"找到 {floatTypes.Count} 个Float类型配置");
-                foreach (var type1 in floatTypes)
+                foreach (var floatType in floatTypes)
                 {
-                    Logger.WriteInfo($"Float配置: {type1.Name}, 地址: {type1.Address}");
+                    Logger.WriteInfo($"Float配置: {floatType.Name}, 地址: {floatType.Address}");
                 }
 
                 // 所有Short类型配置
@@ -1070,9 +1059,9 @@ namespace WindowsService1
                     // the LRobotMessage result is published, on LRobotTopic.
                     if (type.ToString() == "LRobot")
                     {
-                        var message1 = MqttDataService.LRobotMessage(source, type, processedValues, _plcAddresses, _collectionGroups);
+                        var robotMessage = MqttDataService.LRobotMessage(source, type, processedValues, _plcAddresses, _collectionGroups);
 
-                        if (message1 != null)
+                        if (robotMessage != null)
                         {
                             // 正确的序列化方式
                             var serializerSettings = new Newtonsoft.Json.JsonSerializerSettings
@@ -1080,7 +1069,7 @@ namespace WindowsService1
                                 NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore,
                                 Formatting = Newtonsoft.Json.Formatting.None
                             };
-                            string messageJson = Newtonsoft.Json.JsonConvert.SerializeObject(message1, serializerSettings);
+                            string messageJson = Newtonsoft.Json.JsonConvert.SerializeObject(robotMessage, serializerSettings);
 
                             // 发布
                             if (type.ToString() == "LRobot")
