@@ -70,7 +70,7 @@ namespace WindowsService1
 
         private List<StationData> _lastFloatStationData = new List<StationData>();
         private List<StationData> _lastStationData = new List<StationData>();
-        private readonly StationDataComparer2 _comparer = new StationDataComparer2();
+        private readonly StationNameTimestampComparer _comparer = new StationNameTimestampComparer();
 
         #region 变量
         // 使用 List 管理任务

@@ -55,9 +55,9 @@ namespace WindowsService1.Tests
         }
 
         [Fact]
-        public void StationDataComparer2LooksAtNameAndTimestampOnly()
+        public void StationNameTimestampComparerLooksAtNameAndTimestampOnly()
         {
-            var comparer = new StationDataComparer2();
+            var comparer = new StationNameTimestampComparer();
 
             Assert.True(comparer.Equals(Data("A", 1.0f, Time), Data("A", 9.0f, Time)));
             Assert.Equal(comparer.GetHashCode(Data("A", 1.0f, Time)), comparer.GetHashCode(Data("A", 9.0f, Time)));

@@ -6,7 +6,7 @@ namespace WindowsService1
     /// Matches readings by Name and exact Timestamp only; MainValue is ignored, so differing values
     /// still count as duplicates.
     /// </summary>
-    public class StationDataComparer2 : IEqualityComparer<StationData>
+    public class StationNameTimestampComparer : IEqualityComparer<StationData>
     {
         public bool Equals(StationData x, StationData y)
         {
